@@ -94,6 +94,36 @@ public void TableFreedWithGeneratorsIsMadeAnew()
 }
 
 #endregion
+
+#region Argument Checks
+
+[ Fact ]
+public void RejectsNullAndShortKeysAndIVs()
+{
+	Assert.Equal( "key", Assert.Throws<ArgumentNullException>( () => new Mugi( null, IV ) ).ParamName );
+	Assert.Equal( "iv",  Assert.Throws<ArgumentNullException>( () => new Mugi( Key, null ) ).ParamName );
+	Assert.Throws<CryptographicException>( () => new Mugi( new byte[ 15 ], IV ) );
+	Assert.Throws<CryptographicException>( () => new Mugi( Key, new byte[ 15 ] ) );
+}
+
+[ Fact ]
+public void ReadsOnlyFirstSixteenKeyBytes()
+{
+	var longKey = Key.Concat( new byte[] { 0xFF } ).ToArray();
+
+	Assert.Equal( Draw( new Mugi( Key, IV ), 64 ), Draw( new Mugi( longKey, IV ), 64 ) );
+}
+
+[ Fact ]
+public void RejectsNullData()
+{
+	var rng = new Mugi( Key, IV );
+
+	Assert.Equal( "data", Assert.Throws<ArgumentNullException>( () => rng.GetBytes( null ) ).ParamName );
+	Assert.Equal( "data", Assert.Throws<ArgumentNullException>( () => rng.GetNonZeroBytes( null ) ).ParamName );
+}
+
+#endregion
 }
 
 }

@@ -55,7 +55,16 @@ internal static string GetResourceString( string key )
 	// A null or empty key yields a null message instead of a lookup.
 	if (!string.IsNullOrEmpty( key ))
 	{
-		return _ResourceManager.GetString( key, CultureInfo.CurrentCulture );
+		try
+		{
+			return _ResourceManager.GetString( key, CultureInfo.CurrentCulture );
+		}
+		catch (MissingManifestResourceException)
+		{
+			// A runtime whose mscorlib holds no such resources gives a null message as well, so
+			// each exception keeps its default message.
+			return null;
+		}
 	}
 	else
 	{
