@@ -42,8 +42,7 @@ public unsafe SafeSboxMdsTableMemoryBlock() : base( true )
 
 	do
 	{
-		p ^= p << 1 ^ ((p & 0x80) != 0 ? 0x1BU : 0U);
-		p &= 0xFF;
+		p ^= MultiplyByTwo( p );
 
 		q ^= q << 1;
 		q ^= q << 2;
@@ -68,11 +67,19 @@ public unsafe SafeSboxMdsTableMemoryBlock() : base( true )
 #region Private Static Methods
 
 /// <summary>
+/// Multiplies the byte x by 2 in GF(2^8) modulo x^8 + x^4 + x^3 + x + 1.
+/// </summary>
+private static uint MultiplyByTwo( uint x )
+{
+	return (x << 1 ^ ((x & 0x80) != 0 ? 0x1BU : 0U)) & 0xFF;
+}
+
+/// <summary>
 /// Returns the table entry for the S-box output s, rotated left by 8 on the 32-bit path.
 /// </summary>
 private static uint GetEntry( uint s )
 {
-	uint  s2 = (s << 1 ^ ((s & 0x80) != 0 ? 0x1BU : 0U)) & 0xFF;
+	uint  s2 = MultiplyByTwo( s );
 	uint  entry = s << 24 | (s2 ^ s) << 16 | s2 << 8 | s;
 
 	return IntPtr.Size == 4 ? entry << 8 | entry >> 24 : entry;
