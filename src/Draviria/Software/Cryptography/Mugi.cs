@@ -225,26 +225,25 @@ private static unsafe ulong F32( uint * pt, ulong o )
 
 	// Each byte of the low half indexes the 256-entry table; results are rotated and combined into
 	// one 32-bit word.
-	t0 = (uint)pt[ (byte)s0 ]; s0 >>= 8;
+	t0 = pt[ (byte)s0 ]; s0 >>= 8;
 	t1 = t0 >> 16 | t0 << 16;
-	t0 = (uint)pt[ (byte)s0 ]; s0 >>= 8;
+	t0 = pt[ (byte)s0 ]; s0 >>= 8;
 	t1 ^= t0 >>  8;
 	t1 ^= t0 << 24;
-	t0 = (uint)pt[ (byte)s0 ]; s0 >>= 8;
+	t0 = pt[ (byte)s0 ]; s0 >>= 8;
 	t1 ^= t0;
-	t0 = (uint)pt[ s0       ];
+	t0 = pt[ s0       ];
 	t1 ^= t0 << 8;
 	t1 ^= t0 >> 24;
 
-	t0 = (uint)pt[ (byte)s1 ]; s1 >>= 8;
-	t0 = t0 >> 16 | t0 << 16;
-	uint s = t0;
-	t0 = (uint)pt[ (byte)s1 ]; s1 >>= 8;
+	t0 = pt[ (byte)s1 ]; s1 >>= 8;
+	uint s = t0 >> 16 | t0 << 16;
+	t0 = pt[ (byte)s1 ]; s1 >>= 8;
 	s ^= t0 >>  8;
 	s ^= t0 << 24;
-	t0 = (uint)pt[ (byte)s1 ]; s1 >>= 8;
+	t0 = pt[ (byte)s1 ]; s1 >>= 8;
 	s ^= t0;
-	t0 = (uint)pt[ s1       ];
+	t0 = pt[ s1       ];
 	s ^= t0 << 8;
 	s ^= t0 >> 24;
 
@@ -266,16 +265,16 @@ private static unsafe ulong F64( uint * pt, ulong o )
 	uint   t1 = pt[ (byte)s1 ];
 
 	s0 >>= 8; s1 >>= 8;
-	t0 = (uint)(pt[ (byte)s0 ] ^ (t0 >>  8) ^ (t0 << 24));
-	t1 = (uint)(pt[ (byte)s1 ] ^ (t1 >>  8) ^ (t1 << 24));
+	t0 = pt[ (byte)s0 ] ^ (t0 >>  8) ^ (t0 << 24);
+	t1 = pt[ (byte)s1 ] ^ (t1 >>  8) ^ (t1 << 24);
 
 	s0 >>= 8; s1 >>= 8;
-	t0 = (uint)(pt[ (byte)s0 ] ^ (t0 >>  8) ^ (t0 << 24));
-	t1 = (uint)(pt[ (byte)s1 ] ^ (t1 >>  8) ^ (t1 << 24));
+	t0 = pt[ (byte)s0 ] ^ (t0 >>  8) ^ (t0 << 24);
+	t1 = pt[ (byte)s1 ] ^ (t1 >>  8) ^ (t1 << 24);
 
 	s0 >>= 8; s1 >>= 8;
-	t0 = (uint)((pt[ s0 ] ^ (t0 >>  8) ^ (t0 << 24)));
-	t1 = (uint)((pt[ s1 ] ^ (t1 >>  8) ^ (t1 << 24)));
+	t0 = pt[ s0 ] ^ (t0 >>  8) ^ (t0 << 24);
+	t1 = pt[ s1 ] ^ (t1 >>  8) ^ (t1 << 24);
 
 	s0 = ((ulong)t0 << 32) | t1;
 
