@@ -175,7 +175,7 @@ private static unsafe ulong GetUnit( byte * p )
 /// <summary>
 /// Writes a2 big-endian into 8 bytes, the reverse of GetUnit.
 /// </summary>
-private unsafe void GetA2( byte * p )
+private unsafe void PutUnit( byte * p )
 {
 	if (IntPtr.Size == 4)
 	{
@@ -535,7 +535,7 @@ public unsafe byte[] NextRound( int count )
 			{
 				// Output is read before the round advances, so the first bytes come from the state
 				// left by the constructor.
-				GetA2( p + i * 8 );
+				PutUnit( p + i * 8 );
 				Lambda( Rho() );
 			}
 		}

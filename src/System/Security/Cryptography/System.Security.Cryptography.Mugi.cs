@@ -25,7 +25,7 @@ private int    _CacheIndex;
 
 #endregion
 
-#region Cosntructors
+#region Public Constructors
 
 /// <summary>
 /// 指定した 128 ビットの鍵と 128 ビットの鍵 IV を使用して、
