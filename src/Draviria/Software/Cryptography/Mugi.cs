@@ -115,8 +115,8 @@ private static SafeSboxMdsTableMemoryBlock SboxMdsTable
 
 		if ((block = weakHolder.Target) != null)
 		{
-			// A table from the holder is closed here, which frees its native memory while other
-			// instances may still hold its address.
+			// The losing thread's holder was never installed, so the table it made here is held by
+			// no instance and is closed at once.
 			block.Close();
 		}
 
